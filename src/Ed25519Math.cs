@@ -36,7 +36,7 @@ internal static class Ed25519Math
 
     public static BigInteger FromLittleEndian(ReadOnlySpan<byte> value)
     {
-        return new BigInteger(value, isUnsigned: true, isBigEndian: false);
+        return new BigInteger(value.ToArray().Concat(new byte[] { 0 }).ToArray());
     }
 
     public static byte[] Encode(Point point)
@@ -105,7 +105,7 @@ internal static class Ed25519Math
 
     private static byte[] ToLittleEndian32(BigInteger value)
     {
-        byte[] raw = value.ToByteArray(isUnsigned: true, isBigEndian: false);
+        byte[] raw = value.ToByteArray().Reverse().SkipWhile(b => b == 0).Reverse().ToArray();
         // Reduced values are below 2^255 and fit; shorter arrays are zero-padded at the high end.
         if (raw.Length > 32)
         {

@@ -160,7 +160,7 @@ internal sealed class WatchEventSink
             }
         });
     }
-    private void Emit(object payload)
+    internal void Emit(object payload)
     {
         string line = JsonSerializer.Serialize(payload, SerializerOptions);
         lock (_gate)

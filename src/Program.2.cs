@@ -300,12 +300,12 @@ internal static class Program
             flags: new[] { "tray", "no-tray", "watch", "events-json", "stdin-consent" });
         var watch = HasFlag(options, "watch");
         var sessionId = Get(options, "session");
-        // The result decides Single or Watch mode based on whether --watch was given and whether a
+        // The result decides Session or Watch mode based on whether --watch was given and whether a
         // session id was supplied.
         var mode = HostPolicy.ValidateMode(watch, sessionId != null);
-        // In single mode the session id must match SessionIdPattern, e.g. "ses_abc.1" passes but
+        // In session mode the session id must match SessionIdPattern, e.g. "ses_abc.1" passes but
         // "ses_" or "ses abc" does not.
-        if (mode == RunMode.Single && !SessionIdPattern.IsMatch(sessionId!))
+        if (mode == RunMode.Session && !SessionIdPattern.IsMatch(sessionId!))
         {
             throw new InvalidOperationException("session_id non valido. Atteso un identificativo ses_... del progetto.");
         }
@@ -314,11 +314,11 @@ internal static class Program
         var stdinConsent = HasFlag(options, "stdin-consent");
         // --auto-accept, --events-json and --stdin-consent are rejected outside watch mode before
         // any file is read.
-        if (mode == RunMode.Single && autoAcceptArg != null)
+        if (mode == RunMode.Session && autoAcceptArg != null)
         {
             throw new InvalidOperationException("--auto-accept richiede --watch.");
         }
-        if (mode == RunMode.Single && (eventsJson || stdinConsent))
+        if (mode == RunMode.Session && (eventsJson || stdinConsent))
         {
             throw new InvalidOperationException("--events-json e --stdin-consent richiedono --watch.");
         }
