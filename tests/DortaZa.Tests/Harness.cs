@@ -13,7 +13,7 @@ internal sealed record RunResult(int Code, string Out, string Err);
 
 internal static class Harness
 {
-    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("GARNEZA_RD_BASE_URL") ?? "https://localhost:8443";
+    public static readonly string BaseUrl = System.Environment.GetEnvironmentVariable("GARNEZA_RD_BASE_URL") ?? "https://localhost:8443";
     private static readonly HttpClient Http = new();
 
     public static StringWriter Out { get; private set; } = new();

@@ -56,7 +56,7 @@ public class PairingTests
         Assert.Contains("\"pair_cancelled\"", cancelled.Out);
         Assert.False(File.Exists(path));
 
-        var shortLived = Environment.GetEnvironmentVariable("DORTAZA_STUB_SHORT_URL") ?? "https://localhost:8444";
+        var shortLived = System.Environment.GetEnvironmentVariable("DORTAZA_STUB_SHORT_URL") ?? "https://localhost:8444";
         var expired = Harness.Run("", "pair", "--base-url", shortLived, "--config", path);
         Assert.Equal(1, expired.Code);
         Assert.Contains("scadut", expired.Err);

@@ -4,7 +4,7 @@ public class SessionTests
 {
     private static readonly string InputLog = Path.Combine(Path.GetTempPath(), "dortaza-input-" + Guid.NewGuid().ToString("N") + ".log");
 
-    static SessionTests() => Environment.SetEnvironmentVariable("DORTAZA_INPUT_LOG", InputLog);
+    static SessionTests() => System.Environment.SetEnvironmentVariable("DORTAZA_INPUT_LOG", InputLog);
 
     [Theory]
     [InlineData("S\n", 7)]
