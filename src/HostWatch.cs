@@ -19,9 +19,18 @@ internal static class HostWatch
             {
                 foreach (var session in await api.GetPendingSessionsAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    if (handled.Add(session.Id))
+                    if (!handled.Add(session.Id))
+                    {
+                        continue;
+                    }
+                    try
                     {
                         await HandleAsync(config, api, autoAccept, tray, stdinConsent, control, events, session, cancellationToken).ConfigureAwait(false);
+                    }
+                    catch (ApiException ex)
+                    {
+                        // A request withdrawn or ended meanwhile costs only that session.
+                        HostLog.Warn($"Sessione {session.Id}: {ex.Code}: {ex.Message}");
                     }
                 }
                 tray?.SetStatus("Host in ascolto...");
