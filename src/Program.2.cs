@@ -174,6 +174,12 @@ internal static class Program
             {
                 HostLog.Warn("Chiave Ed25519 già registrata: genero una nuova chiave e riprovo una volta.");
             }
+            catch (OperationCanceledException)
+            {
+                // Nothing cancels this token, so the request timed out: no result, and the
+                // enrollment fails below.
+                break;
+            }
         }
         // Treats any path that left no result as a fatal enrollment error with exit code 2.
         if (result == null || identity == null)
@@ -713,7 +719,7 @@ internal static class Program
             // the top of the loop; nothing is saved locally.
             return await CancelPairAsync(baseUrl, created, events).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is ApiException or TimeoutException or HttpRequestException or IOException or FormatException)
+        catch (Exception ex) when (ex is ApiException or TimeoutException or OperationCanceledException or HttpRequestException or IOException or FormatException)
         {
             // Network, parsing and API errors during polling end the command with exit 1 and save
             // nothing.

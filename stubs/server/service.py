@@ -11,7 +11,8 @@ Operator side (the viewer, no authentication, for local tries and tests):
   GET  /operator/sessions/ID                     -> session with frame count and size
   GET  /operator/sessions/ID/frame               -> latest JPEG
   POST /operator/sessions/ID/end                 -> session
-Settings: STUB_PAIRING_TTL (seconds a pairing code lives, default 600).
+Settings: STUB_PAIRING_TTL (seconds a pairing code lives, default 600), STUB_POLL_DELAY (seconds a
+pairing status poll waits before it answers, default 0).
 """
 import json
 import os
@@ -164,6 +165,7 @@ class Handler(BaseHTTPRequestHandler):
         return {k: p[k] for k in ("pairing_id", "code", "client_token", "host_secret")} | {"expires_at": iso(p["expires"])}
 
     def poll_pairing(self, pairing_id):
+        time.sleep(float(os.environ.get("STUB_POLL_DELAY", "0")))
         p = self.pairing(pairing_id)
         claimed = pairing_status(p) == "claimed"
         return {"status": p["status"], "expires_at": iso(p["expires"]),

@@ -5,7 +5,7 @@ namespace CaltaTia.Host.Tests;
 public class PairingTests
 {
     [Fact]
-    public void Enroll_saves_a_paired_config_and_a_wrong_code_fails()
+    public void Enroll_saves_a_paired_config_and_a_wrong_code_or_a_timeout_fails()
     {
         var path = Harness.Enrolled();
         var config = HostConfig.Load(path);
@@ -17,6 +17,12 @@ public class PairingTests
         Assert.Equal(1, wrong.Code);
         Assert.Contains("invalid_enrollment_code", wrong.Err);
         Assert.Equal(1, Harness.Run("", "enroll", "--code", "AAAA-BBBB-CCCC", "--base-url", Harness.BaseUrl, "--config", path).Code);
+
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var timedOut = Harness.Run("", "enroll", "--code", "AAAA-BBBB-CCCC", "--base-url", "https://localhost:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, "--config", Harness.TempConfig());
+        silent.Stop();
+        Assert.Equal(2, timedOut.Code);
     }
 
     [Theory]
@@ -48,7 +54,7 @@ public class PairingTests
     }
 
     [Fact]
-    public void Pair_cancelled_on_stdin_saves_nothing_and_an_expired_code_fails()
+    public void Pair_cancelled_on_stdin_saves_nothing_and_an_expired_code_or_a_timed_out_poll_fails()
     {
         var path = Harness.TempConfig();
         var cancelled = Harness.Run("C\n", "pair", "--cancel-on-stdin", "--events-json", "--base-url", Harness.BaseUrl, "--config", path);
@@ -60,6 +66,12 @@ public class PairingTests
         var expired = Harness.Run("", "pair", "--base-url", shortLived, "--config", path);
         Assert.Equal(1, expired.Code);
         Assert.Contains("scadut", expired.Err);
+        Assert.False(File.Exists(path));
+
+        var slow = System.Environment.GetEnvironmentVariable("DORTAZA_STUB_SLOW_URL") ?? "https://localhost:8445";
+        var timedOut = Harness.Run("", "pair", "--base-url", slow, "--config", path);
+        Assert.Equal(1, timedOut.Code);
+        Assert.Contains("Abbinamento interrotto", timedOut.Err);
         Assert.False(File.Exists(path));
     }
 
