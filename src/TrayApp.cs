@@ -183,7 +183,7 @@ internal sealed class TrayApp : ApplicationContext
         var completion = new TaskCompletionSource<ConsentChoice>(TaskCreationOptions.RunContinuationsAsynchronously);
         // When the caller is already on the UI thread, Post runs this inline, so the dialog blocks
         // the caller and the returned task is already finished.
-        Post(() =>
+        var posted = Post(() =>
         {
             // Cancellation is checked only before the dialog opens; once the dialog is showing,
             // the user's answer is returned whatever the token does.
@@ -232,6 +232,11 @@ internal sealed class TrayApp : ApplicationContext
             }
             completion.TrySetResult(choice);
         });
+        // A dropped dialog rejects, so the caller never waits for an answer that cannot come.
+        if (!posted)
+        {
+            completion.TrySetResult(ConsentChoice.Reject);
+        }
         return completion.Task;
     }
 
@@ -301,13 +306,14 @@ internal sealed class TrayApp : ApplicationContext
         }
     }
 
-    private void Post(Action action)
+    private bool Post(Action action)
     {
         // Once disposed, the action is dropped. The caught exceptions cover a handle destroyed
-        // during shutdown, so late calls from worker threads are lost instead of crashing.
+        // during shutdown, so late calls from worker threads are lost instead of crashing. Returns
+        // false when the action was dropped.
         if (_disposed)
         {
-            return;
+            return false;
         }
         try
         {
@@ -319,6 +325,7 @@ internal sealed class TrayApp : ApplicationContext
             {
                 action();
             }
+            return true;
         }
         catch (ObjectDisposedException)
         {
@@ -326,6 +333,7 @@ internal sealed class TrayApp : ApplicationContext
         catch (InvalidOperationException)
         {
         }
+        return false;
     }
 
     private static string Truncate(string value)

@@ -46,4 +46,19 @@ public class WatchTests
         stop.Cancel();
         Assert.Equal(0, watch.GetAwaiter().GetResult());
     }
+
+    [Fact]
+    public void Watch_rejects_a_request_once_the_tray_is_closed()
+    {
+        var path = Harness.Enrolled();
+        var session = Harness.Session(path, "view");
+        var config = HostConfig.Load(path);
+        var tray = new TrayApp();
+        tray.Dispose();
+        using var stop = new CancellationTokenSource();
+        var watch = Task.Run(() => HostWatch.RunAsync(config, new ApiClient(config), AutoAcceptPolicy.Off, tray, false, null, null, stop.Token));
+        Harness.WaitFor(() => Harness.State(session) == "rejected");
+        stop.Cancel();
+        Assert.Equal(0, watch.GetAwaiter().GetResult());
+    }
 }
