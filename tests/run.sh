@@ -7,10 +7,11 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/tests/DortaZa.Tests/DortaZa.Tests.csproj" -nologo -v q
 "$root/stubs/server/start.sh" 8443 >/dev/null 2>&1 &
 main=$!
+trap 'kill $main $short $slow 2>/dev/null || true' EXIT
+# The first start makes and trusts the certificate; the others start once it is there.
+sleep 3
 STUB_PAIRING_TTL=3 "$root/stubs/server/start.sh" 8444 >/dev/null 2>&1 &
 short=$!
-trap 'kill $main $short $slow 2>/dev/null || true' EXIT
-sleep 3
 STUB_POLL_DELAY=40 "$root/stubs/server/start.sh" 8445 >/dev/null 2>&1 &
 slow=$!
 sleep 1
