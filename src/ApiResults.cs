@@ -3,12 +3,6 @@
  * pairing creation and polling, revocation, sessions, frame acknowledgements and input batches with
  * their events), compared by value across all fields.
  */
-using System.Collections.Concurrent;
-using System.Net.Http.Headers;
-using System.Net.WebSockets;
-using System.Text.Json;
-using System.Windows.Forms;
-
 namespace CaltaTia.Host;
 
 internal sealed record EnrollResult(string DeviceId, string HostSecret, string ProjectId);
