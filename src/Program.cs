@@ -336,7 +336,7 @@ internal static class Program
         {
             throw new InvalidOperationException("Dispositivo non abbinato: esegui 'DortaZa pair' o 'DortaZa enroll' prima di avviare l'host.");
         }
-        // Watch-only resolution (RF-185/186): --auto-accept > host.json auto_accept.
+        // Watch-only resolution: --auto-accept > host.json auto_accept.
         var autoAccept = HostPolicy.ResolveAutoAccept(autoAcceptArg, config.AutoAccept);
         int? fpsOverride = null;
         var fpsArg = Get(options, "fps");
@@ -388,7 +388,7 @@ internal static class Program
         var useTray = !HasFlag(options, "no-tray");
         if (stdinConsent)
         {
-            // --stdin-consent owns stdin: no tray (RF-187/193).
+            // --stdin-consent owns stdin: no tray.
             useTray = false;
         }
         // Without an interactive desktop a tray icon cannot be shown, so the host falls back to
@@ -441,7 +441,7 @@ internal static class Program
         using var tray = new TrayApp();
         // The tray is passed into the runtime so the runtime can update it while the UI thread
         // runs the message loop.
-        using var runtime2 = new HostRuntime(config, api, sessionId!, tray);
+        using var trayRuntime = new HostRuntime(config, api, sessionId!, tray);
         System.Windows.Forms.Application.ThreadException += (_, eventArgs) =>
         {
             HostLog.Error("Eccezione UI: " + eventArgs.Exception.Message);
@@ -449,13 +449,13 @@ internal static class Program
         };
         // The runtime runs on the thread pool so Application.Run below can own the UI thread; it
         // gets no token and is stopped only through RequestStop.
-        var runTask = Task.Run(() => runtime2.RunAsync(CancellationToken.None));
-        tray.EndSessionRequested += () => runtime2.RequestStop(gracefulSignaling: true);
+        var runTask = Task.Run(() => trayRuntime.RunAsync(CancellationToken.None));
+        tray.EndSessionRequested += () => trayRuntime.RequestStop(gracefulSignaling: true);
         // Asks the runtime to stop, waits up to 6 seconds for it to finish, then ends the message
         // loop whether or not it has finished.
         tray.ExitRequested += async () =>
         {
-            runtime2.RequestStop(gracefulSignaling: true);
+            trayRuntime.RequestStop(gracefulSignaling: true);
             try
             {
                 await Task.WhenAny(runTask, Task.Delay(TimeSpan.FromSeconds(6))).ConfigureAwait(true);
@@ -471,7 +471,7 @@ internal static class Program
         System.Windows.Forms.Application.Run(tray);
         // Called again in case the loop ended without ExitRequested, so the runtime is always
         // asked to stop before the wait.
-        runtime2.RequestStop(gracefulSignaling: true);
+        trayRuntime.RequestStop(gracefulSignaling: true);
         // If the runtime task does not finish within 10 seconds the process reports exit code 1
         // without awaiting it further.
         if (await Task.WhenAny(runTask, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false) != runTask)
@@ -490,7 +490,7 @@ internal static class Program
             HostLog.Warn($"Chiusura host: {ex.Message}");
             return 1;
         }
-        return runtime2.ExitCode;
+        return trayRuntime.ExitCode;
     }
 
     /// <summary>
@@ -537,7 +537,7 @@ internal static class Program
             HostLog.Error("Eccezione UI: " + eventArgs.Exception.Message);
             tray.Notify("CaltaTia", eventArgs.Exception.Message, System.Windows.Forms.ToolTipIcon.Error);
         };
-        // Context menu action: end the current incomplete session, keep watching (RF-190).
+        // Context menu action: end the current incomplete session, keep watching.
         tray.EndSessionRequested += control.StopCurrent;
         // Exit cancels watching, ends any current session and closes the message loop, in that
         // order.
@@ -662,9 +662,8 @@ internal static class Program
             PrintPairInstructions(created, cancelOnStdin);
         }
 
-        // Either branch produces an independent token source for this method; only the stdin
-        // watcher or the catch below ever cancels it.
-        using var pollCancellation = cancelOnStdin ? CancellationTokenSource.CreateLinkedTokenSource(CancellationToken.None) : new CancellationTokenSource();
+        // Only the stdin watcher ever cancels this token source.
+        using var pollCancellation = new CancellationTokenSource();
         Task? stdinTask = null;
         // Only with --cancel-on-stdin is stdin read at all, so without it the pairing can end only
         // by claim, expiry, cancellation by the server, deadline or error.
@@ -1004,7 +1003,7 @@ internal static class Program
         }
 
         // Clear the host credentials; keep non-secret operational settings
-        // (base_url, name) untouched, per RF-180.
+        // (base_url, name) untouched.
         config.ProjectId = string.Empty;
         config.DeviceId = string.Empty;
         config.PublicKeySpki = string.Empty;
